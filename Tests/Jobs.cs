@@ -55,7 +55,9 @@ public class Jobs : IClassFixture<Home>
         public Dictionary<string, object> Answer(string line)
         {
             Send(line);
-            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(setup.StandardOutput.ReadLine());
+            var answer = setup.StandardOutput.ReadLineAsync();
+            Assert.True(answer.Wait(30000), "no answer to " + line);
+            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(answer.Result);
         }
         public int Exit()
         {
@@ -84,7 +86,7 @@ public class Jobs : IClassFixture<Home>
     {
         string log = Path.Combine(home.Folder, "launch.log");
         using (Process launcher = home.Start(Path.Combine(home.Folder, "Work Bot.exe"), "workbot://a/b 'workbot://bad\"' http://x 'workbot://c\\' workbot://d"))
-            launcher.WaitForExit();
+            Assert.True(launcher.WaitForExit(30000), "the launcher is showing an error");
         for (int wait = 0; wait < 100 && !File.Exists(log); wait++) Thread.Sleep(100);
         Thread.Sleep(200);
         Assert.Equal("workbot://a/b workbot://d\n", File.ReadAllText(log));
