@@ -263,7 +263,7 @@ class Wizard : Form
     /// One shared handler marks every new-window request as handled, so the page cannot open
     /// windows.
     /// </summary>
-    static EventHandler<CoreWebView2NewWindowRequestedEventArgs> r;
+    static EventHandler<CoreWebView2NewWindowRequestedEventArgs> refuseNewWindow;
 
     Wizard() {
         view = new WebView2();
@@ -313,8 +313,8 @@ class Wizard : Form
             web.Settings.IsZoomControlEnabled = false;
             web.Settings.IsStatusBarEnabled = false;
             web.Settings.AreHostObjectsAllowed = false;
-            if (r == null) r = delegate(object s, CoreWebView2NewWindowRequestedEventArgs a) { a.Handled = true; };
-            web.NewWindowRequested += r;
+            if (refuseNewWindow == null) refuseNewWindow = delegate(object s, CoreWebView2NewWindowRequestedEventArgs a) { a.Handled = true; };
+            web.NewWindowRequested += refuseNewWindow;
             bool first = true;
             // Only the first navigation, the embedded page loaded as about:blank or a data: URL,
             // may proceed; every later navigation is cancelled.
