@@ -57,7 +57,7 @@ internal static class Installation
     /// Folder recorded by an earlier install under HKCU\Software\&lt;Id&gt;; it is empty when the
     /// value is absent.
     /// </summary>
-    static readonly string Previous = (Convert.ToString(Registry.GetValue("HKEY_CURRENT_USER\\Software\\" + Product.Id, "InstallLocation", ""))) ?? String.Empty;
+    static readonly string Previous = Convert.ToString(Registry.GetValue("HKEY_CURRENT_USER\\Software\\" + Product.Id, "InstallLocation", "")) ?? String.Empty;
     static readonly string Payload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install.exe");
 
     /// <summary>
@@ -81,8 +81,7 @@ internal static class Installation
     /// "d:\work bot".
     /// </summary>
     public static bool Same(string a, string b) {
-        string left = a.TrimEnd('\\');
-        return String.Equals(left, b.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+        return String.Equals(a.TrimEnd('\\'), b.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -171,9 +170,8 @@ internal static class Installation
             throw new IOException("该目录中已有其他文件，请选择空目录。");
         }
         if (!String.IsNullOrEmpty(Previous) && !Same(path, Previous)) {
-            string oldPath = Previous.TrimEnd('\\');
             // A new folder may neither sit inside the old install nor contain it.
-            if (path.StartsWith(oldPath + "\\", StringComparison.OrdinalIgnoreCase) || Previous.StartsWith(path.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("新旧安装目录不能相互包含。");
+            if (path.StartsWith(Previous.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) || Previous.StartsWith(path.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("新旧安装目录不能相互包含。");
         }
         // Temp space needed is the product size plus the installer size plus 128 MiB. The target
         // drive needs the fixed count, plus that same amount again when the temp folder is on the
@@ -208,7 +206,7 @@ internal static class Installation
             while (!process.WaitForExit(150)) {
                 Counters counters;
                 if (GetProcessIoCounters(process.Handle, out counters)) {
-                    int value = (int)Math.Min(96, ((double)counters.WriteBytes * 96 / expected));
+                    int value = (int)Math.Min(96, (double)counters.WriteBytes * 96 / expected);
                     if (value > last) { last = value; report(value, value < 12 ? "正在准备安装文件…" : value < 55 ? "正在解压应用文件…" : "正在写入安装目录…"); }
                 }
             }
