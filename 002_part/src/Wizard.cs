@@ -105,14 +105,14 @@ internal static class Installation
     public static string Recommend() {
         if (!String.IsNullOrWhiteSpace(Previous) && Directory.Exists(Previous)) return Previous;
         string root = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        string fallback = Path.Combine(root, "Programs", "Work Bot");
+        string fallback = Path.Combine(root, "Programs", Product.Name);
         long bestFree = 3L * 1024 * MiB;
         foreach (DriveInfo drive in DriveInfo.GetDrives()) {
             try {
                 // Per-drive errors only skip that drive; a drive that is not ready or is denied
                 // does not stop the scan.
                 if (drive.DriveType != DriveType.Fixed || Same(drive.Name, Path.GetPathRoot(Environment.SystemDirectory)) || !drive.IsReady || drive.AvailableFreeSpace <= bestFree) continue;
-                string candidate = Path.Combine(drive.Name, "Work Bot");
+                string candidate = Path.Combine(drive.Name, Product.Name);
                 if (Directory.Exists(candidate) || File.Exists(candidate) || !Writable(drive.Name)) continue;
                 fallback = candidate;
                 bestFree = drive.AvailableFreeSpace;
