@@ -64,8 +64,8 @@ internal static class Bootstrap
         }
         foreach (var name in new[] { "Wizard.exe", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll", "LICENSE.txt", "NOTICE.txt" })
           Extract(directory, name);
-        int screen = Run(directory, "Wizard.exe", "");
-        return screen == 81 ? Run(directory, "install.exe", "") : screen;
+        int wizard = Run(directory, "Wizard.exe", "");
+        return wizard == 81 ? Run(directory, "install.exe", "") : wizard;
       }
       catch (Exception e)
       {
